@@ -43,7 +43,7 @@ namespace LinklyTcpRestBridge
 
             // The loaded settings are written straight back, so the file on disk matches what this
             // instance uses from startup on.
-            _config = BridgeConfig.Load(_configPath, migrateSecret: false);
+            _config = BridgeConfig.Load(_configPath, requireSecret: false);
             _config.Save(_configPath);
 
             _tray = new NotifyIcon();
@@ -118,7 +118,7 @@ namespace LinklyTcpRestBridge
             StartupManager.SetEnabled(e.AutoStart, _configPath);
             // Reloading from disk after the save keeps _config identical to the persisted file
             // rather than to the form's object.
-            _config = BridgeConfig.Load(_configPath, migrateSecret: false);
+            _config = BridgeConfig.Load(_configPath, requireSecret: false);
 
             if (wasRunning) StartBridge();
             _settingsForm.SetRunning(IsRunning);
@@ -240,7 +240,7 @@ namespace LinklyTcpRestBridge
         {
             // The test reads the saved file rather than _config, so unsaved edits in the settings
             // form are not used.
-            var cfg = BridgeConfig.Load(_configPath, migrateSecret: false);
+            var cfg = BridgeConfig.Load(_configPath, requireSecret: false);
             if (string.IsNullOrWhiteSpace(cfg.Secret))
             {
                 ShowBalloon("Missing Linkly secret", "Make sure a secret file exists next to the exe.");
@@ -277,7 +277,7 @@ namespace LinklyTcpRestBridge
                 if (form.ShowDialog() != DialogResult.OK) return;
                 // This is loaded before pairing so the client has the endpoint settings. The new
                 // secret is picked up by the reload after SaveSecret.
-                var cfg = BridgeConfig.Load(_configPath, migrateSecret: false);
+                var cfg = BridgeConfig.Load(_configPath, requireSecret: false);
                 Task.Run(async () =>
                 {
                     var logger = new DebugLogger(cfg);
@@ -288,7 +288,7 @@ namespace LinklyTcpRestBridge
                         cfg.SaveSecret(secret);
                         // _config is refreshed so a later StartBridge sees the new secret without
                         // a restart of the app.
-                        _config = BridgeConfig.Load(_configPath, migrateSecret: false);
+                        _config = BridgeConfig.Load(_configPath, requireSecret: false);
                         logger.Write("PAIRING", "Pairing secret saved to " + _config.SecretFilePath);
                         if (_settingsForm != null && !_settingsForm.IsDisposed)
                         {
