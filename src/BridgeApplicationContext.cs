@@ -323,6 +323,8 @@ namespace LinklyTcpRestBridge
 
         private void ShowBalloon(string title, string text)
         {
+            if (_uiInvoker.IsDisposed) return;
+            _uiInvoker.BeginInvoke(new Action(() => ShowBalloonDirect(title, text)));
         }
         
         private void ShowBalloonDirect(string title, string text)
