@@ -38,7 +38,7 @@ namespace LinklyTcpRestBridge.Tests
         }
 
         [Fact]
-        public void MenuStartsAndStopsTheListenerAndShowsSettings()
+        public void MenuAndSettingsButtonsStartAndStopTheListenerAndExitEndsIt()
         {
             using (var env = new TestEnv(stub: false))
                 Run(env, context =>
@@ -52,6 +52,14 @@ namespace LinklyTcpRestBridge.Tests
                     Assert.False(settings.Visible);
                     Menu(context, "Settings");
                     Assert.True(settings.Visible);
+                    Click(settings, "Start");
+                    Assert.True(env.Accepts());
+                    Click(settings, "Stop");
+                    Assert.False(env.Accepts());
+                    Menu(context, "Start Listener");
+                    Menu(context, "Exit");
+                    Assert.False(env.Accepts());
+                    Assert.False(Tray(context).Visible);
                 });
         }
 
