@@ -44,7 +44,7 @@ namespace LinklyTcpRestBridge.Tests
                 Run(env, context =>
                 {
                     Menu(context, "Start Listener");
-                    Assert.True(env.Accepts());
+                    Assert.True(TestEnv.Pump(env.Accepts));
                     Menu(context, "Stop Listener");
                     Assert.False(env.Accepts());
                     var settings = Open<SettingsForm>();
@@ -53,10 +53,11 @@ namespace LinklyTcpRestBridge.Tests
                     Menu(context, "Settings");
                     Assert.True(settings.Visible);
                     Click(settings, "Start");
-                    Assert.True(env.Accepts());
+                    Assert.True(TestEnv.Pump(env.Accepts));
                     Click(settings, "Stop");
                     Assert.False(env.Accepts());
                     Menu(context, "Start Listener");
+                    Assert.True(TestEnv.Pump(env.Accepts));
                     Menu(context, "Exit");
                     Assert.False(env.Accepts());
                     Assert.False(Tray(context).Visible);
@@ -64,14 +65,21 @@ namespace LinklyTcpRestBridge.Tests
         }
 
         [Fact]
-        public void StartWithoutSecretNotifiesOnTheTrayIcon()
+        public void StartNotifiesAMissingSecretOrTheListenerAddress()
         {
             using (var env = new TestEnv(secret: false, stub: false))
                 Run(env, context =>
                 {
+                    var shown = new System.Collections.Generic.List<string>();
+                    Tray(context).BalloonTipShown += delegate { shown.Add(Balloon(context)); };
                     Menu(context, "Start Listener");
                     Assert.True(TestEnv.Pump(() => Balloon(context) == "Missing Linkly secret: Make sure a secret file exists next to the exe."));
                     Assert.False(env.Accepts());
+                    // Saving reloads the settings, which then find the new secret file.
+                    File.WriteAllText(env.Path("secret"), "test-secret-0123456789abcdef");
+                    Click(Open<SettingsForm>(), "Save");
+                    Menu(context, "Start Listener");
+                    Assert.True(TestEnv.Pump(() => shown.Contains("Listener started: 127.0.0.1:" + env.Port)));
                 });
         }
 
@@ -82,6 +90,7 @@ namespace LinklyTcpRestBridge.Tests
                 Run(env, context =>
                 {
                     Menu(context, "Start Listener");
+                    Assert.True(TestEnv.Pump(env.Accepts));
                     var shown = new System.Collections.Generic.List<string>();
                     Tray(context).BalloonTipShown += delegate { shown.Add(Balloon(context)); };
                     var settings = Open<SettingsForm>();
@@ -93,7 +102,7 @@ namespace LinklyTcpRestBridge.Tests
                     Assert.True(StartupManager.IsEnabled());
                     Assert.True(TestEnv.Pump(() => shown.Contains("Settings saved: The listener was restarted with the new settings.")), string.Join("|", shown));
                     // The environment's port still wins over the file's.
-                    Assert.True(env.Accepts());
+                    Assert.True(TestEnv.Pump(env.Accepts));
                     autoStart.Checked = false;
                     Click(settings, "Save");
                     Assert.False(StartupManager.IsEnabled());
@@ -182,6 +191,7 @@ namespace LinklyTcpRestBridge.Tests
                 {
                     env.Stub.DelayMs = 30000;
                     Menu(context, "Start Listener");
+                    Assert.True(TestEnv.Pump(env.Accepts));
                     var reply = Task.Run(() => env.Send(TestEnv.Purchase("CANCEL1", 4200)));
                     PaymentProgressForm form = null;
                     Assert.True(TestEnv.Pump(() => (form = Open<PaymentProgressForm>()) != null));
