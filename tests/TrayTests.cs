@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -19,6 +20,13 @@ namespace LinklyTcpRestBridge.Tests
         private static string Balloon(BridgeApplicationContext context)
         {
             return Tray(context).BalloonTipTitle + ": " + Tray(context).BalloonTipText;
+        }
+
+        private static List<string> RecordBalloons(BridgeApplicationContext context)
+        {
+            var shown = new List<string>();
+            Tray(context).BalloonTipShown += delegate { shown.Add(Balloon(context)); };
+            return shown;
         }
 
         private static void Menu(BridgeApplicationContext context, string text)
@@ -70,8 +78,7 @@ namespace LinklyTcpRestBridge.Tests
             using (var env = new TestEnv(secret: false, stub: false))
                 Run(env, context =>
                 {
-                    var shown = new System.Collections.Generic.List<string>();
-                    Tray(context).BalloonTipShown += delegate { shown.Add(Balloon(context)); };
+                    var shown = RecordBalloons(context);
                     Menu(context, "Start Listener");
                     Assert.True(TestEnv.Pump(() => Balloon(context) == "Missing Linkly secret: Make sure a secret file exists next to the exe."));
                     Assert.False(env.Accepts());
@@ -91,8 +98,7 @@ namespace LinklyTcpRestBridge.Tests
                 {
                     Menu(context, "Start Listener");
                     Assert.True(TestEnv.Pump(env.Accepts));
-                    var shown = new System.Collections.Generic.List<string>();
-                    Tray(context).BalloonTipShown += delegate { shown.Add(Balloon(context)); };
+                    var shown = RecordBalloons(context);
                     var settings = Open<SettingsForm>();
                     var autoStart = settings.Controls.OfType<CheckBox>().Single(c => c.Text == "Start with Windows");
                     settings.Controls.OfType<NumericUpDown>().Single().Value = 4321;
