@@ -168,17 +168,15 @@ namespace CloudPaymentStub
             string text = cancelled ? "OPERATOR CANCELLED" : approved ? "APPROVED" : "DECLINED";
             response["receipt"] = string.Join("\r\n", "CLOUD PAYMENT STUB", "TYPE " + Text(request, "txnType"),
                 "AMOUNT $" + (amount / 100m).ToString("0.00"), "REF " + Text(request, "txnRef").Trim(), text);
-            var answer = Answer(response, approved, text);
-            if (cancelled) response["responseCode"] = "TM";
-            else if (!approved) response["responseCode"] = "05";
+            var answer = Answer(response, approved, text, cancelled ? "TM" : approved ? "00" : "05");
             _kept[sessionId] = answer;
             return answer;
         }
 
-        private static Dictionary<string, object> Answer(Dictionary<string, object> response, bool success, string text)
+        private static Dictionary<string, object> Answer(Dictionary<string, object> response, bool success, string text, string code = null)
         {
             response["success"] = success;
-            response["responseCode"] = success ? "00" : "99";
+            response["responseCode"] = code ?? (success ? "00" : "99");
             response["responseText"] = text;
             return new Dictionary<string, object> { { "response", response } };
         }
