@@ -214,8 +214,9 @@ namespace LinklyTcpRestBridge
             // C:\bridge\secret.
             config.SecretFilePath = Env("LINKLY_BRIDGE_SECRET_FILE", config.SecretFilePath ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), "secret"));
             // LINKLY_BRIDGE_SECRET overrides the file, so SaveSecret writes a value that the
-            // environment may still shadow on the next load.
-            config.Secret = Env("LINKLY_BRIDGE_SECRET", LoadSecret(config.SecretFilePath));
+            // environment may still shadow on the next load. Without a valid secret file the
+            // settings file's Secret is kept.
+            config.Secret = Env("LINKLY_BRIDGE_SECRET", LoadSecret(config.SecretFilePath) ?? config.Secret);
             config.PosName = Env("LINKLY_BRIDGE_POS_NAME", config.PosName ?? "Test POS");
             config.PosVersion = Env("LINKLY_BRIDGE_POS_VERSION", config.PosVersion ?? "1.0.0");
             // A missing or unparsable id gets a fresh random GUID on every load. It only stays

@@ -141,7 +141,7 @@ namespace LinklyTcpRestBridge.Tests
         }
 
         [Fact]
-        public void SecretComesFromPlainOrJsonFileOrEnvironmentAndIsRequired()
+        public void SecretComesFromPlainOrJsonFileEnvironmentOrSettingsAndIsRequired()
         {
             using (var env = new TestEnv(secret: false, stub: false))
             {
@@ -152,6 +152,10 @@ namespace LinklyTcpRestBridge.Tests
                 Assert.Equal("json-secret-0123456789", BridgeConfig.Load(env.ConfigPath).Secret);
                 env.Set("LINKLY_BRIDGE_SECRET", "env-secret-0123456789");
                 Assert.Equal("env-secret-0123456789", BridgeConfig.Load(env.ConfigPath).Secret);
+                env.Set("LINKLY_BRIDGE_SECRET", null);
+                File.Delete(env.Path("secret"));
+                File.WriteAllText(env.ConfigPath, "{\"Secret\":\"settings-secret-0123456789\"}");
+                Assert.Equal("settings-secret-0123456789", BridgeConfig.Load(env.ConfigPath).Secret);
             }
         }
 
