@@ -13,7 +13,7 @@ namespace LinklyTcpRestBridge
 
         /// <summary>
         /// Keys become lower camel case, except inside PurchaseAnalysisData, whose tags keep their
-        /// case. Maps inside arrays are always converted.
+        /// case. In preserve mode every key, nested ones included, keeps its case.
         /// </summary>
         private static Dictionary<string, object> ConvertDictionary(Dictionary<string, object> source, bool preserveKeys)
         {
@@ -26,27 +26,26 @@ namespace LinklyTcpRestBridge
                 object value = item.Value;
                 if (child != null)
                 {
-                    // Only maps directly under PurchaseAnalysisData keep their keys; maps nested
-                    // deeper are converted again.
-                    value = ConvertDictionary(child, string.Equals(item.Key, "PurchaseAnalysisData", StringComparison.OrdinalIgnoreCase));
+                    // Maps keep their keys in preserve mode and under PurchaseAnalysisData.
+                    value = ConvertDictionary(child, preserveKeys || string.Equals(item.Key, "PurchaseAnalysisData", StringComparison.OrdinalIgnoreCase));
                 }
                 else
                 {
                     object[] array = item.Value as object[];
-                    if (array != null) value = ConvertArray(array);
+                    if (array != null) value = ConvertArray(array, preserveKeys);
                 }
                 if (ShouldInclude(key, value)) result[key] = value;
             }
             return result;
         }
 
-        private static object[] ConvertArray(object[] source)
+        private static object[] ConvertArray(object[] source, bool preserveKeys)
         {
             object[] result = new object[source.Length];
             for (int i = 0; i < source.Length; i++)
             {
                 Dictionary<string, object> child = source[i] as Dictionary<string, object>;
-                result[i] = child == null ? source[i] : ConvertDictionary(child, false);
+                result[i] = child == null ? source[i] : ConvertDictionary(child, preserveKeys);
             }
             return result;
         }
