@@ -39,7 +39,7 @@ namespace LinklyTcpRestBridge
             // Reading Handle forces the hidden control's window to be created now, on the UI
             // thread. Server events then marshal through BeginInvoke, which needs a handle to
             // exist.
-            IntPtr _uiHandle = _uiInvoker.Handle;
+            _ = _uiInvoker.Handle;
 
             // The loaded settings are written straight back, so the file on disk matches what this
             // instance uses from startup on.
@@ -225,13 +225,12 @@ namespace LinklyTcpRestBridge
             // form is registered before it is looked up here.
             _uiInvoker.BeginInvoke(new Action(() =>
             {
-                PaymentProgressEventArgs args = e;
                 PaymentProgressForm form;
                 // TryRemove means each session completes at most once. If no form was registered,
                 // the result is dropped.
-                if (_paymentForms.TryRemove(args.SessionId, out form) && !form.IsDisposed)
+                if (_paymentForms.TryRemove(e.SessionId, out form) && !form.IsDisposed)
                 {
-                    form.Complete(args.Result);
+                    form.Complete(e.Result);
                 }
             }));
         }
