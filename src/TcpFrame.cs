@@ -16,11 +16,7 @@ namespace LinklyTcpRestBridge
         /// </summary>
         public static async Task<string> ReadContentAsync(NetworkStream stream, CancellationToken token)
         {
-            byte[] lengthBytes;
             int firstByte;
-            string lengthText;
-            int totalLength;
-            byte[] contentBytes;
             do
             {
                 firstByte = await ReadByteAsync(stream, token).ConfigureAwait(false);
@@ -28,15 +24,16 @@ namespace LinklyTcpRestBridge
             }
             while (firstByte != '#');
 
-            lengthBytes = await ReadExactAsync(stream, 4, token).ConfigureAwait(false);
-            lengthText = Encoding.ASCII.GetString(lengthBytes);
+            byte[] lengthBytes = await ReadExactAsync(stream, 4, token).ConfigureAwait(false);
+            string lengthText = Encoding.ASCII.GetString(lengthBytes);
+            int totalLength;
             // Anything under 5 can't hold the header itself, and a negative content length would
             // follow.
             if (!int.TryParse(lengthText, out totalLength) || totalLength < 5)
             {
                 throw new InvalidDataException("Invalid Linkly TCP frame length: " + lengthText);
             }
-            contentBytes = await ReadExactAsync(stream, totalLength - 5, token).ConfigureAwait(false);
+            byte[] contentBytes = await ReadExactAsync(stream, totalLength - 5, token).ConfigureAwait(false);
             return Encoding.ASCII.GetString(contentBytes);
         }
 
