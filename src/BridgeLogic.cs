@@ -223,7 +223,7 @@ namespace LinklyTcpRestBridge
             // stable once Save writes it back to the settings file.
             config.PosId = Env("LINKLY_BRIDGE_POS_ID", EnsureUuid(config.PosId));
             config.PosVendorId = Env("LINKLY_BRIDGE_POS_VENDOR_ID", EnsureUuid(config.PosVendorId));
-            // This must be captured before line 200 fills in TransactionLogPath. Afterwards the
+            // This must be captured before TransactionLogPath is filled in below. Afterwards the
             // path is never empty, so the check would always be false.
             bool usingLegacyStorePath = string.IsNullOrWhiteSpace(config.TransactionLogPath);
             config.TransactionStorePath = Env("LINKLY_BRIDGE_STORE", config.TransactionStorePath ?? "data\\transactions.json");
